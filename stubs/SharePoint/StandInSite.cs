@@ -126,7 +126,15 @@ namespace Microsoft.SharePoint
             bool added = false;
             if (context.Request.HttpMethod == "DELETE")
             {
-                error = list.DeleteFile(name, user);
+                try
+                {
+                    error = list.DeleteFile(name, user);
+                }
+                catch (FileNotFoundException)
+                {
+                    context.Response.StatusCode = 404;
+                    return;
+                }
             }
             else
             {

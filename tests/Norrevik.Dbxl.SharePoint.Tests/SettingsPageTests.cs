@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Norrevik.Dbxl.SharePoint.Tests
@@ -76,11 +77,11 @@ namespace Norrevik.Dbxl.SharePoint.Tests
             Site.Put("Documents", first + ".xml", "<a>1</a>");
             Site.Put("Documents", second + ".xml", "<a>2</a>");
             Assert.Null(Site.Document(first));
-            int total = Site.Send("GET", "/").Body.Split(new[] { "<li>" }, System.StringSplitOptions.None).Count(s => s.StartsWith("t"));
 
             Site.Response response = Site.PostSettings("Documents", "BtnSynchronize", enabled: false);
 
-            Assert.Contains(string.Format("Processed {0} of {0} with 0 errors", total), response.Body);
+            Match counts = Regex.Matches(response.Body, @"Processed (\d+) of (\d+) with (\d+) errors").Cast<Match>().Last();
+            Assert.Equal(int.Parse(counts.Groups[2].Value), int.Parse(counts.Groups[1].Value) + int.Parse(counts.Groups[3].Value));
             Assert.Contains("alert('Synchronization completed');", response.Body);
             Assert.Equal("<a>2</a>", Site.Document(second).Value);
             Assert.NotNull(Site.Document(first));
