@@ -275,7 +275,6 @@ namespace Microsoft.SharePoint
     public enum SPEventReceiverStatus
     {
         Continue = 0,
-        CancelNoError = 1,
         CancelWithError = 2,
     }
 

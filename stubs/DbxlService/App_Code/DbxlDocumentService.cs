@@ -75,7 +75,7 @@ public class DbxlDocumentService : WebService
             {
                 return StatusInfo.Failure(3, "No document with key '" + key + "'");
             }
-            details = new DocumentKeyDetails { DocId = (int)document.Attribute("id"), Key = key, DocTypeName = (string)document.Attribute("type") };
+            details = new DocumentKeyDetails { DocId = (int)document.Attribute("id") };
         }
         return new StatusInfo { Success = true, Errors = new ErrorInfo[0] };
     }
@@ -165,8 +165,6 @@ public class ErrorInfo
 public class DocumentKeyDetails
 {
     public int DocId;
-    public string Key;
-    public string DocTypeName;
 }
 
 public class DocumentTypeSummaryInfo
