@@ -58,14 +58,19 @@ namespace Microsoft.SharePoint
         /// <summary>The acting user: the site's first user, as the stand-in has no sign-in.</summary>
         public SPUser CurrentUser { get { return AllUsers.First; } }
 
+        private IEnumerable<SPFile> Files
+        {
+            get { return Lists.SelectMany(l => l.Items.Cast<SPListItem>()).Select(i => i.File); }
+        }
+
         public SPFile GetFile(Guid uniqueId)
         {
-            return Lists.SelectMany(l => l.ItemList).Select(i => i.File).First(f => f.UniqueId == uniqueId);
+            return Files.First(f => f.UniqueId == uniqueId);
         }
 
         public SPFile GetFile(string url)
         {
-            return Lists.SelectMany(l => l.ItemList).Select(i => i.File).First(f => string.Equals(f.Url, url.TrimStart('/'), StringComparison.OrdinalIgnoreCase));
+            return Files.First(f => string.Equals(f.Url, url.TrimStart('/'), StringComparison.OrdinalIgnoreCase));
         }
 
         public void Dispose() { }
@@ -193,11 +198,7 @@ namespace Microsoft.SharePoint
         /// </summary>
         internal string PutFile(string name, byte[] content, SPUser user, out bool added)
         {
-            SPListItem item;
-            lock (ItemList)
-            {
-                item = ItemList.FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
-            }
+            SPListItem item = FindItem(name);
             added = null == item;
             SPItemEventProperties adding = NewProperties(item, name, user);
             if (!StandInSite.RaiseEvent(added ? "ItemAdding" : "ItemUpdating", adding))
@@ -220,11 +221,7 @@ namespace Microsoft.SharePoint
         /// <summary>Deletes a file, raising ItemDeleting (which may cancel) and ItemDeleted.</summary>
         internal string DeleteFile(string name, SPUser user)
         {
-            SPListItem item;
-            lock (ItemList)
-            {
-                item = ItemList.FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
-            }
+            SPListItem item = FindItem(name);
             if (null == item)
             {
                 throw new FileNotFoundException(Title + "/" + name);
@@ -241,6 +238,14 @@ namespace Microsoft.SharePoint
             SPItemEventProperties deleted = NewProperties(null, name, user);
             deleted.ListItemId = item.ID;
             return StandInSite.RaiseEvent("ItemDeleted", deleted) ? null : deleted.ErrorMessage;
+        }
+
+        private SPListItem FindItem(string name)
+        {
+            lock (ItemList)
+            {
+                return ItemList.FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
+            }
         }
 
         private SPItemEventProperties NewProperties(SPListItem item, string name, SPUser user)
