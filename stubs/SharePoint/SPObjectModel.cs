@@ -76,10 +76,10 @@ namespace Microsoft.SharePoint
         public void Dispose() { }
     }
 
+    /// <summary>The stand-in has no accounts to act as, so a token carries nothing.</summary>
     public class SPUserToken
     {
-        internal SPUserToken(string loginName) { LoginName = loginName; }
-        internal string LoginName { get; private set; }
+        internal SPUserToken() { }
     }
 
     public class SPUser
@@ -89,7 +89,7 @@ namespace Microsoft.SharePoint
             LoginName = loginName;
             Name = name;
             Email = email;
-            UserToken = new SPUserToken(loginName);
+            UserToken = new SPUserToken();
         }
 
         public string LoginName { get; private set; }
