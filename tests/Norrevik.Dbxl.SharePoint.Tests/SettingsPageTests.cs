@@ -60,6 +60,7 @@ namespace Norrevik.Dbxl.SharePoint.Tests
         [InlineData("", "Invoice", "DBXL URL cannot be blank")]
         [InlineData(null, "", "DocumentType Name cannot be blank")]
         [InlineData(null, "Unknown", @"Document type \u0027Unknown\u0027 not found")]
+        [InlineData(null, "Unknown{1}", @"Document type \u0027Unknown{1}\u0027 not found")]
         [InlineData(Site.UnreachableUrl, "Invoice", "WebException: ")]
         public void TestSettingsReportsErrors(string url, string docType, string message)
         {

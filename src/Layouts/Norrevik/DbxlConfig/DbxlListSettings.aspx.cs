@@ -226,8 +226,8 @@ namespace Norrevik.Dbxl.SharePoint.Layouts.Norrevik.DbxlConfig
 					{
 						// Error text is script-encoded because it is embedded inside a
 						// single-quoted JavaScript alert.
-						doneInformation = string.Format("alert('Settings contain errors\\n" +
-							SPEncode.ScriptEncode(sbErrorMessages.ToString()) + "'); ");
+						doneInformation = string.Format("alert('Settings contain errors\\n{0}'); ",
+							SPEncode.ScriptEncode(sbErrorMessages.ToString()));
 					}
 
 					// On success the user goes back to the list settings page under _layouts; on
