@@ -83,7 +83,7 @@ namespace Norrevik.Dbxl.SharePoint.Tests
 
             Match counts = Regex.Matches(response.Body, @"Processed (\d+) of (\d+) with (\d+) errors").Cast<Match>().Last();
             Assert.Equal(int.Parse(counts.Groups[2].Value), int.Parse(counts.Groups[1].Value) + int.Parse(counts.Groups[3].Value));
-            Assert.Contains("alert('Synchronization completed');", response.Body);
+            Assert.Contains("alert('Synchronization completed", response.Body);
             Assert.Equal("<a>2</a>", Site.Document(second).Value);
             Assert.NotNull(Site.Document(first));
         }

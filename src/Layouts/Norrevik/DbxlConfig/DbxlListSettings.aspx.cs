@@ -317,10 +317,10 @@ namespace Norrevik.Dbxl.SharePoint.Layouts.Norrevik.DbxlConfig
 				   });
 
 				   if (sbErrorMessages.Length > 0)
-					   sbErrorMessages.Insert(0, @"\n");
+					   sbErrorMessages.Insert(0, "\n");
 
 				   string doneInformation =
-						string.Format(@"alert('Synchronization {0}'); ", errorsOccurred ? "failed" : "completed");
+						string.Format(@"alert('Synchronization {0}{1}'); ", errorsOccurred ? "failed" : "completed", SPEncode.ScriptEncode(sbErrorMessages.ToString()));
 
 				   // Synchronization always returns to the referring page, whether it completed or
 				   // failed.
