@@ -528,8 +528,8 @@ namespace Norrevik.Dbxl.SharePoint.EventReceivers
 
         /// <summary>
         /// Submits one item keyed by its UniqueId. The properties argument is null during bulk
-        /// sync. In that case title and author come from the item's stored properties, and any
-        /// SetStatus call on the failure paths would meet a null properties object.
+        /// sync. In that case title and author come from the item's stored properties, and no
+        /// status is set on the failure paths.
         /// </summary>
         public static void SubmitListItemToDBXL(SPItemEventProperties properties, SPListItem listItem, bool cancelOnError, NetworkCredential credentials, SPEventReceiverType eventReceiverType, ReceiverData data, XPathDocument doc)
         {
@@ -564,10 +564,10 @@ namespace Norrevik.Dbxl.SharePoint.EventReceivers
                     {
                         info = service.RemoveDocument(details.DocId);
 
-                        if (!info.Success)
+                        if (!info.Success && null != properties)
                         {
                             // A failed removal here never cancels the item change. It only records
-                            // a message.
+                            // a message on the event.
                             SetStatus(data, properties, SPEventReceiverStatus.Continue, () => info.Errors[0].Description);
                         }
                     }
@@ -677,8 +677,8 @@ namespace Norrevik.Dbxl.SharePoint.EventReceivers
 
             if (!success)
             {
-                WriteTrace("SubmitDocumentWithKeyAsUser returned failure status\r\n" +
-                    string.Format("DBXL Error: {0}, {1}", info.Errors[0].Code, info.Errors[0].Description));
+                WriteTrace("SubmitDocumentWithKeyAsUser returned failure status\r\n" + (info.Errors.Length > 0 ?
+                    string.Format("DBXL Error: {0}, {1}", info.Errors[0].Code, info.Errors[0].Description) : "Unknown error"));
 
                 // Uses the cancelOnError argument, which callers set from data.CancelOnError. Bulk
                 // sync always passes false.
