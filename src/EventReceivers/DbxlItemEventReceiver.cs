@@ -163,10 +163,10 @@ namespace Norrevik.Dbxl.SharePoint.EventReceivers
             {
                 using (SPSite site = new SPSite(properties.SiteId))
                 {
-                    using (SPWeb web2 = site.OpenWeb())
+                    using (SPWeb web = site.OpenWeb())
                     {
                         string from = site.WebApplication.OutboundMailSenderAddress;
-                        string to = LookupEmailAddresses(web2, data.NotifyOnError);
+                        string to = LookupEmailAddresses(web, data.NotifyOnError);
                         // None of the names resolved to a user, so no mail is sent.
                         if (null == to)
                         {
@@ -184,7 +184,7 @@ namespace Norrevik.Dbxl.SharePoint.EventReceivers
                            null != properties.ListItem ? properties.ListItem.Url : "",
                            ex.Message);
 
-                        DbxlItemEventReceiver.SendMail(web2, from, to, subject, body, null, null);
+                        DbxlItemEventReceiver.SendMail(web, from, to, subject, body, null, null);
                     }
                 }
             });
@@ -213,10 +213,10 @@ namespace Norrevik.Dbxl.SharePoint.EventReceivers
             {
                 using (SPSite site = new SPSite(siteId))
                 {
-                    using (SPWeb web2 = site.OpenWeb())
+                    using (SPWeb web = site.OpenWeb())
                     {
                         string from = site.WebApplication.OutboundMailSenderAddress;
-                        string to = LookupEmailAddresses(web2, data.NotifyOnError);
+                        string to = LookupEmailAddresses(web, data.NotifyOnError);
                         if (null == to)
                         {
                             return;
@@ -233,7 +233,7 @@ namespace Norrevik.Dbxl.SharePoint.EventReceivers
                            listItemUrl,
                            ex.Message);
 
-                        SendMail(web2, from, to, subject, body, null, null);
+                        SendMail(web, from, to, subject, body, null, null);
                     }
                 }
             });
