@@ -446,8 +446,7 @@ namespace Norrevik.Dbxl.SharePoint.EventReceivers
                         return null;
                     }
 
-                    Stream stream;
-                    stream = file.OpenBinaryStream();
+                    Stream stream = file.OpenBinaryStream();
                     try
                     {
                         // XPathDocument reads the whole stream while it is being constructed, so
@@ -758,8 +757,6 @@ namespace Norrevik.Dbxl.SharePoint.EventReceivers
 
                     DbxlItemEventReceiver.WriteTrace(errMsg);
                 }
-
-                string trace = string.Format("Updated {0} of {1} ({2} errors)", updateCount, totalCount, errorCount);
 
                 if (null != updateStatus)
                 {
